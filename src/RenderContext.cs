@@ -1,0 +1,141 @@
+using System;
+
+public unsafe partial class RenderContext : IDisposable
+{
+    ContextHandle* textWriter;
+    FontHandle* nw4r_font_ResFont;
+
+    MeshTable nw4r_gf_WrappedTGAFont;
+    IPlacer placer;
+
+    public RenderContext(IPlacer placer)
+    {
+        // 112 bytes are reserved for the writer before it is constructed in place.
+        ContextHandle* nw4r_font_TextWriterPtr = (ContextHandle*)Module1.AllocateMemory((uint)112);
+
+        try
+        {
+            // A failed allocation leaves the handle null instead of throwing, and later calls
+            // still receive that null.
+            if (nw4r_font_TextWriterPtr != null)
+                textWriter = Module1.c(nw4r_font_TextWriterPtr);
+            else
+                textWriter = (ContextHandle*)0;
+        }
+        catch
+        {
+            // If construction throws, the raw block is freed before rethrowing so it does not
+            // leak.
+            Module1.FreeNativeBlock(nw4r_font_TextWriterPtr);
+            throw;
+        }
+
+        FontHandle* nw4r_font_ResFontPtr = (FontHandle*)Module1.AllocateMemory((uint)4);
+
+        try
+        {
+            if (nw4r_font_ResFontPtr != null)
+                nw4r_font_ResFont = Module1.b(nw4r_font_ResFontPtr);
+            else
+                nw4r_font_ResFont = (FontHandle*)0;
+        }
+        catch
+        {
+            Module1.FreeNativeBlock(nw4r_font_ResFontPtr);
+            throw;
+        }
+
+        // The writer is bound to the font only after both objects exist.
+        Module1.a(textWriter, nw4r_font_ResFont);
+
+        this.placer = placer;
+    }
+
+    public void SetMode(uint color)
+    {
+        Module1.a(textWriter, color);
+    }
+
+    public void SetTable(MeshTable setIt)
+    {
+        Module1.a((NativeVector*)textWriter, setIt.GetHandle());
+        // A reference to the table is kept so GetTable returns it and its native data stays
+        // reachable while the writer uses it.
+        nw4r_gf_WrappedTGAFont = setIt;
+    }
+
+    public MeshTable GetTable()
+    {
+        return nw4r_gf_WrappedTGAFont;
+    }
+
+    public void SetSpeed(float speed)
+    {
+        Module1.c(textWriter, speed);
+    }
+
+    public void SetAngle(float angle)
+    {
+        Module1.b(textWriter, angle);
+    }
+
+    public void SetScale(float scale)
+    {
+        Module1.a(textWriter, scale);
+    }
+
+    public void SetPosition(float x, float y)
+    {
+        Module1.d((NativeVector*)textWriter, x, y);
+    }
+
+    public void SetSize(float width, float height)
+    {
+        Module1.c((NativeVector*)textWriter, width, height);
+    }
+
+    public void SetPoint(float x, float y)
+    {
+        Module1.b((NativeVector*)textWriter, x, y);
+    }
+
+    public float GetWidth()
+    {
+        return Module1.n((NativeVector*)textWriter);
+    }
+
+    public float GetHeight()
+    {
+        return Module1.m((NativeVector*)textWriter);
+    }
+
+    public void Release()
+    {
+        GC.SuppressFinalize(this);
+        Finalize();
+    }
+
+    /// <summary>
+    /// Values fall into four two-bit groups (0x3000, 0x300, 0x30, 0x3), and one value from each can
+    /// be combined with a bitwise OR.
+    /// </summary>
+    public enum RenderFlags
+    {
+        FlagHigh = 0x3000,
+        FlagMid = 0x2000,
+        FlagLow = 0x1000,
+        FlagNone = 0x0,
+        FlagWide = 0x300,
+        FlagNarrow = 0x200,
+        FlagThin = 0x100,
+        FlagDefault = 0x0,
+        FlagWeight = 0x30,
+        FlagTwo = 0x20,
+        FlagOne = 0x10,
+        FlagZero = 0x0,
+        Mode3 = 0x3,
+        Mode2 = 0x2,
+        Mode1 = 0x1,
+        Mode0 = 0x0
+    }
+}

@@ -1,0 +1,12 @@
+[System.Runtime.CompilerServices.NativeCppClass]
+[Microsoft.VisualC.DebugInfoInPDB]
+[Microsoft.VisualC.MiscellaneousBits(64)]
+internal struct VectorPair
+{
+    [System.Runtime.CompilerServices.SpecialName]
+    public static unsafe void CopyFrom(VectorPair* __return_buffer, VectorPair* param_1)
+    {
+        // The whole copy is delegated to the native routine.
+        Module1.a(__return_buffer, param_1);
+    }
+}
