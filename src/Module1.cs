@@ -5,142 +5,142 @@ using System.Security;
 
 internal partial class Module1
 {
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="malloc", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* AllocateMemory(uint size);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("kernel32", EntryPoint="GetLastError", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int GetLastErrorCode();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="_heapmin", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int FreeMemory(void* block);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="calloc", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* ReallocateMemory(uint count, uint size);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="free", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void ReleaseBlock(void* block);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="_set_new_mode", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void SetBlockFlags(void* block, int flags);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="free", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void FreeNativeBlock(void* block);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="mbrtowc", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int QueryBlock(void* first, void* second, int length, void* state);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="strcmp", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int CompareBlocks(void* first, void* second);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="__ehvec_ctor", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* ConstructElements(void* array, int elementSize, void* first, void* second, int count);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="InitializeCursor", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void InitializeCursor(NativeCursor* cursor);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="ReleaseCursor", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void ReleaseCursor(void* block);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="abort", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void ResetState();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="AdvanceCursor", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe NativeCursor* AdvanceCursor(NativeCursor* cursor, NativeCursor* other);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="strchr", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte* FindChar(sbyte* text, int character);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="strstr", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte* FindSubstring(sbyte* text, sbyte* token);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="memcpy", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* CopyBlock(void* destination, void* source, uint size);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="memmove_s", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int SafeCopy(void* destination, uint destinationSize, void* source, uint size);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="CopyNode", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe NativeNode* CopyNode(NativeNode* node, NativeNode* other);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="DestroyNode", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void DestroyNode(NativeNode* node);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="GetNodeText", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe sbyte* GetNodeText(NativeNode* node);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="CopyVectorPair", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe VectorPair* CopyVectorPair(VectorPair* pair, VectorPair* other);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="AssignNodeText", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe NativeNode* AssignNodeText(NativeNode* node, sbyte* text);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.StdCall)]
+  [DllImport("kernel32", EntryPoint="RegisterCallback", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void RegisterCallback(void* target, NativeCallback* callback);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="ReadCursorText", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe NativeCursor* ReadCursorText(NativeCursor* cursor, sbyte** text);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
+  [DllImport("msvcp", EntryPoint="ResetCursor", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe NativeCursor* ResetCursor(NativeCursor* cursor);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="vsnprintf", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int PrintFormatted(sbyte* buffer, uint size, sbyte* format, sbyte* arguments);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="_vsnwprintf", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int PrintFormatted(char* buffer, uint size, char* format, sbyte* arguments);
@@ -149,7 +149,7 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* GetNativeContext();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="_exit", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void SetExitCode(int code);
@@ -158,62 +158,62 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern void InitializeNative();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.StdCall)]
+  [DllImport("kernel32", EntryPoint="Sleep", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.StdCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void DelayExecution(uint milliseconds);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="ReportLoadFailure", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void ReportLoadFailure(string message, Exception error);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="ReportMessage", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void ReportMessage(string message);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="InitializeRuntime", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void InitializeRuntime();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="RethrowNested", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void RethrowNested(Exception error, Exception nested);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="RegisterExitHandler", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void RegisterExitHandler(EventHandler handler);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="UninitializeRuntime", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void UninitializeRuntime();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="ShutdownRuntime", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern void ShutdownRuntime();
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="ProcessRecord", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int ProcessRecord(NativeRecord* record);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("kernel32", EntryPoint="EncodePointer", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* EncodePointer(void* pointer);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("kernel32", EntryPoint="DecodePointer", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* DecodePointer(void* pointer);
 
-  [DllImport("", EntryPoint="", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("kernel32", EntryPoint="GetProcessHeap", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe void* GetNativeHandle();
@@ -857,7 +857,7 @@ internal partial class Module1
       return result;
     }
     byte* tag = fields + 16;
-    b(segment, tag, 8u);
+    CopyIntoRingBuffer(segment, tag, 8u);
     uint kind = *(uint*)tag;
     switch (kind)
     {
@@ -922,7 +922,7 @@ internal partial class Module1
     {
       return 2;
     }
-    b(segment, position, 16u);
+    CopyIntoRingBuffer(segment, position, 16u);
     *(int*)(fields + 12) = 0;
     return 3;
   }
@@ -1125,7 +1125,7 @@ internal partial class Module1
 
   internal static unsafe void AppendSegment(StreamBuffer.BufferSegment* segment, StreamBuffer.ReadStream* stream, uint size)
   {
-    b(segment, *(void**)((byte*)stream + 76), size);
+    CopyIntoRingBuffer(segment, *(void**)((byte*)stream + 76), size);
     *(int*)((byte*)stream + 76) = *(int*)((byte*)stream + 76) + (int)size;
   }
 

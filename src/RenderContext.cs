@@ -46,19 +46,19 @@ public unsafe partial class RenderContext : IDisposable
         }
 
         // The writer is bound to the font only after both objects exist.
-        Module1.a(textWriter, nw4r_font_ResFont);
+        Module1.SetTagProcessor(textWriter, nw4r_font_ResFont);
 
         this.placer = placer;
     }
 
     public void SetMode(uint color)
     {
-        Module1.a(textWriter, color);
+        Module1.SetDrawFlags(textWriter, color);
     }
 
     public void SetTable(MeshTable setIt)
     {
-        Module1.a((NativeVector*)textWriter, setIt.GetHandle());
+        Module1.SetTable((NativeVector*)textWriter, setIt.GetHandle());
         // A reference to the table is kept so GetTable returns it and its native data stays
         // reachable while the writer uses it.
         nw4r_gf_WrappedTGAFont = setIt;
@@ -71,22 +71,22 @@ public unsafe partial class RenderContext : IDisposable
 
     public void SetSpeed(float speed)
     {
-        Module1.c(textWriter, speed);
+        Module1.SetCharSpace(textWriter, speed);
     }
 
     public void SetAngle(float angle)
     {
-        Module1.b(textWriter, angle);
+        Module1.SetLineSpace(textWriter, angle);
     }
 
     public void SetScale(float scale)
     {
-        Module1.a(textWriter, scale);
+        Module1.SetUniformScale((NativeVector*)textWriter, scale);
     }
 
     public void SetPosition(float x, float y)
     {
-        Module1.d((NativeVector*)textWriter, x, y);
+        Module1.SetCursor((NativeVector*)textWriter, x, y);
     }
 
     public void SetSize(float width, float height)
@@ -96,17 +96,17 @@ public unsafe partial class RenderContext : IDisposable
 
     public void SetPoint(float x, float y)
     {
-        Module1.b((NativeVector*)textWriter, x, y);
+        Module1.SetScale((NativeVector*)textWriter, x, y);
     }
 
     public float GetWidth()
     {
-        return Module1.n((NativeVector*)textWriter);
+        return Module1.l((NativeVector*)textWriter);
     }
 
     public float GetHeight()
     {
-        return Module1.m((NativeVector*)textWriter);
+        return Module1.k((NativeVector*)textWriter);
     }
 
     public void Release()

@@ -7,6 +7,6 @@ internal struct VectorPair
     public static unsafe void CopyFrom(VectorPair* __return_buffer, VectorPair* param_1)
     {
         // The whole copy is delegated to the native routine.
-        Module1.a(__return_buffer, param_1);
+        Module1.CopyVectorPair(__return_buffer, param_1);
     }
 }
