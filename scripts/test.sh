@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds the library and the tests, installs the 32-bit runtime (scripts/mono32.sh) and runs the
 # tests on it with xunit's 32-bit console runner.
-set -eu
+set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 rc=0; bash scripts/mono32.sh || rc=$?

@@ -15,7 +15,7 @@ internal partial class Module1
   [SuppressUnmanagedCodeSecurity]
   public static extern int GetLastErrorCode();
 
-  [DllImport("msvcrt", EntryPoint="_heapmin", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+  [DllImport("msvcrt", EntryPoint="free", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
   public static extern unsafe int FreeMemory(void* block);

@@ -154,7 +154,10 @@ public class RenderContextTests : IDisposable
     [Fact]
     public unsafe void ReleaseFreesTheWriter()
     {
-        Positions("ABC");
+        // the element list grows past its first storage and keeps the order
+        var placed = Positions("ABCDEFGABCDEFGABCDEFG");
+        Assert.Equal(21, placed.Count);
+        Assert.Equal((141f, 0f), placed[14]);
         var field = typeof(RenderContext).GetField("textWriter", BindingFlags.NonPublic | BindingFlags.Instance);
         Assert.True(Pointer.Unbox(field.GetValue(context)) != null);
         context.Release();
