@@ -14,13 +14,14 @@ static class FontBuilder
 {
     public const int SheetWidth = 32, SheetHeight = 20;
 
-    // pixel(sheet, x, y): ARGB for format 6, the 16-bit texel for formats 4 and 5.
+    // pixel(sheet, x, y): ARGB for format 6, else the texel as the format stores it.
     public static byte[] Build(int format, Func<int, int, int, uint> pixel, string signature = "RFNT", ushort version = 0x0104)
     {
         var blocks = new List<(string kind, byte[] body, int[] offsets)>();
         blocks.Add(("FINF", Bytes(w => { w.Write((byte)0); w.Write((sbyte)12); w.Write((ushort)0); w.Write(new byte[] { 0, 5, 9 }); w.Write((byte)1);
             w.Write(0); w.Write(0); w.Write(0); w.Write((byte)10); w.Write((byte)8); w.Write((byte)8); w.Write((byte)0); }), new[] { 8, 12, 16 }));
-        int sheetSize = SheetWidth * SheetHeight * (format == 6 ? 4 : 2);
+        // 4-bit pixels in 8 x 8 tiles, 8-bit in 8 x 4, 16-bit in 4 x 4 (32 bytes a tile); format 6 in 4 x 4 of 64
+        int sheetSize = format == 0 ? 384 : SheetWidth * SheetHeight * (format == 6 ? 4 : format < 3 ? 1 : 2);
         blocks.Add(("TGLP", Bytes(w => { w.Write((byte)8); w.Write((byte)10); w.Write((byte)8); w.Write((byte)8); w.Write(sheetSize);
             w.Write((ushort)2); w.Write((ushort)format); w.Write((ushort)4); w.Write((ushort)2); w.Write((ushort)SheetWidth); w.Write((ushort)SheetHeight); w.Write(0); }), new[] { 20 }));
         blocks.Add(("CWDH", Widths(0, 7), new[] { 4 }));
@@ -55,7 +56,11 @@ static class FontBuilder
                 {
                     uint value = pixel(sheet, x, y);
                     int texel = y % 4 * 4 + x % 4, tile = y / 4 * (SheetWidth / 4) + x / 4;
-                    if (format == 6)
+                    if (format == 0)
+                        image[(y / 8 * (SheetWidth / 8) + x / 8) * 32 + (y % 8 * 8 + x % 8) / 2] |= (byte)(x % 2 == 0 ? value << 4 : value);
+                    else if (format < 3)
+                        image[(y / 4 * (SheetWidth / 8) + x / 8) * 32 + y % 4 * 8 + x % 8] = (byte)value;
+                    else if (format == 6)
                     {
                         int at = tile * 64 + texel * 2;
                         image[at] = (byte)(value >> 24); image[at + 1] = (byte)(value >> 16);

@@ -27,11 +27,13 @@ public class MeshTableTests
     }
 
     [Fact]
-    public void SixteenBitFormatsExpandToArgb()
+    public void SheetFormatsExpandToArgb()
     {
-        // format 4: 5-6-5; format 5: top bit set 5-5-5 opaque, else 3-bit alpha and 4-4-4
+        // 0: 4-bit grey; 1: 8-bit grey; 2: 4-bit grey, 4-bit alpha; 3: 8-bit alpha, 8-bit grey;
+        // 4: 5-6-5; 5: top bit set 5-5-5 opaque, else 3-bit alpha and 4-4-4
         var cases = new (int format, uint texel, uint argb)[]
         {
+            (0, 0xA, 0xAAAAAAAA), (1, 0x5C, 0x5C5C5C5C), (2, 0x3C, 0xCC333333), (3, 0x80FF, 0x80FFFFFF),
             (4, 0xF800, 0xFFFF0000), (4, 0x07E0, 0xFF00FF00), (4, 0x001F, 0xFF0000FF), (4, 0x8410, 0xFF838183),
             (5, 0xFC00, 0xFFFF0000), (5, 0x83E0, 0xFF00FF00), (5, 0x801F, 0xFF0000FF),
             (5, 0x7F00, 0xFFFF0000), (5, 0x30F0, 0x6D00FF00), (5, 0x000F, 0x000000FF),
