@@ -445,7 +445,7 @@ internal partial class Module1
         {
           uint header = *(uint*)(fields + 12);
           fields[24] = (byte)(header & 15u);
-          *(int*)(fields + 4) = (int)(header >> 16 & 255) | (int)((header & 255) << 16) | (int)(header & 65280);
+          *(int*)(fields + 4) = (int)(header >> 8);
           *(uint*)(fields + 12) = 0;
         }
         continue;

@@ -2999,7 +2999,7 @@ internal partial class Module1
     uint collected = 0;
     uint symbolsPerWord = (dataBits & 7u) + 4u;
     uint header = *(uint*)source;
-    int remaining = (int)(header >> 16 & 255) | (int)((header & 255) << 16) | (int)(header & 65280);
+    int remaining = (int)(header >> 8);
     uint* bits = (uint*)(*tree * 2 + tree + 2);
     byte* node = root;
     while (remaining > 0)

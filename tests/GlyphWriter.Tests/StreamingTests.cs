@@ -3,12 +3,13 @@ using Xunit;
 
 public unsafe class StreamingTests
 {
-    // A stream as DecodeHuffman reads it: header (4-bit symbols; its reading of the size gives
-    // 0x40000 bytes), a tree of two leaves (bit 0: symbol 3, bit 1: symbol 10), then 32-bit words.
+    // A stream as DecodeHuffman reads it: header (type 0x24, 4-bit symbols; size 0x40000 bytes in
+    // bytes 1 to 3), a tree of two leaves (bit 0: symbol 3, bit 1: symbol 10), then 32-bit words,
+    // more of them than the size needs: decoding stops at the size.
     static byte[] HuffmanStream()
     {
-        var stream = new byte[4 + 4 + 0x10000];
-        stream[0] = 4;
+        var stream = new byte[4 + 4 + 0x90000];
+        stream[0] = 0x24; stream[3] = 4;
         stream[4] = 1; stream[5] = 0xC0; stream[6] = 3; stream[7] = 10;
         for (int i = 8; i < stream.Length; i++) stream[i] = (byte)(i * 37 + i / 5);
         return stream;
@@ -16,7 +17,7 @@ public unsafe class StreamingTests
 
     static byte[] Feed(byte[] stream, int piece)
     {
-        var output = new byte[0x40000];
+        var output = new byte[0x240000];
         var state = (DecoderState*)Module1.AllocateMemory(540);
         fixed (byte* target = output, source = stream)
         {
@@ -32,10 +33,11 @@ public unsafe class StreamingTests
     public void HuffmanPiecesDecodeLikeTheWholeStream()
     {
         var stream = HuffmanStream();
-        var whole = new byte[0x40000];
+        var whole = new byte[0x240000];
         fixed (byte* source = stream, target = whole)
             Module1.DecodeHuffman(source, target);
-        Assert.All(whole, b => Assert.Contains(b, new byte[] { 0x33, 0x3A, 0xA3, 0xAA }));
+        Assert.All(new ArraySegment<byte>(whole, 0, 0x40000), b => Assert.Contains(b, new byte[] { 0x33, 0x3A, 0xA3, 0xAA }));
+        Assert.Equal(0x40000, Array.FindLastIndex(whole, b => b != 0) + 1);
         Assert.Equal(whole, Feed(stream, stream.Length));
         Assert.Equal(whole, Feed(stream, 3));
         Assert.Equal(whole, Feed(stream, 1));
