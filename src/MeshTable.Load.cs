@@ -48,7 +48,7 @@ public unsafe partial class MeshTable
         fields[8] = ((byte*)info)[21];
         fields[9] = ((byte*)info)[20];
         fields[10] = ((byte*)info)[22];
-        glyphDataPointer = (IntPtr)Module1.ConvertImageRows(Module1.ls(font));
+        glyphDataPointer = (IntPtr)Module1.ConvertImageRows(Module1.GetImageRows(font));
         baseTGAFont = font;
         return true;
     }

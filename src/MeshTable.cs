@@ -27,7 +27,7 @@ public unsafe partial class MeshTable
 
     public TableEntry[] ReadEntries()
     {
-        ImageRows* glyphData = Module1.ls(baseTGAFont);
+        ImageRows* glyphData = Module1.GetImageRows(baseTGAFont);
         byte* glyphBytes = (byte*)glyphData;
 
         // The entry count is a 16-bit value at byte 8 of the row block, so a count of zero yields

@@ -3,19 +3,19 @@ using System.Collections.Generic;
 
 internal partial class Module1
 {
-  internal static unsafe sbyte* @do;
-  internal static uint dt;
-  internal static unsafe char* dq;
-  internal static uint ds;
+  internal static unsafe sbyte* narrowBuffer;
+  internal static uint narrowBufferSize;
+  internal static unsafe char* wideBuffer;
+  internal static uint wideBufferSize;
 
   // Font
 
-  internal static unsafe ImageRows* ls(ImageHeader* font)
+  internal static unsafe ImageRows* GetImageRows(ImageHeader* font)
   {
     return *(ImageRows**)((byte*)GetHeaderOffset(font) + 8);
   }
 
-  internal static unsafe ushort c(ImageHeader* font, ushort code)
+  internal static unsafe ushort GetGlyphIndex(ImageHeader* font, ushort code)
   {
     byte* info = (byte*)GetHeaderOffset(font);
     ushort index = 65535;
@@ -34,10 +34,10 @@ internal partial class Module1
     return index;
   }
 
-  internal static unsafe void a(ChunkContext* font, RawRecord* record, ushort index)
+  internal static unsafe void LoadGlyphRecordByIndex(ChunkContext* font, RawRecord* record, ushort index)
   {
     byte* info = (byte*)GetHeaderOffset((ImageHeader*)font);
-    byte* rows = (byte*)ls((ImageHeader*)font);
+    byte* rows = (byte*)GetImageRows((ImageHeader*)font);
     byte* fields = (byte*)record;
     int cellsPerRow = *(ushort*)(rows + 12);
     int cellsPerSheet = cellsPerRow * *(ushort*)(rows + 14);
@@ -64,14 +64,14 @@ internal partial class Module1
   }
 
   // Sheet formats 4 (5-6-5), 5 (5-5-5 or 3-bit alpha and 4-4-4) and 6 (8-bit channels).
-  internal static unsafe uint c(byte* data, int x, int y, int width)
+  internal static unsafe uint ReadRgb565Pixel(byte* data, int x, int y, int width)
   {
     byte* source = GetTiledPixelAddress(data, x, y, width, 4, 4, 2f);
     int value = source[0] << 8 | source[1];
     return PackArgb(255, BlendChannels((byte)(value >> 11), 31), BlendChannels((byte)(value >> 5 & 63), 63), BlendChannels((byte)(value & 31), 31));
   }
 
-  internal static unsafe uint b(byte* data, int x, int y, int width)
+  internal static unsafe uint ReadRgb5A3Pixel(byte* data, int x, int y, int width)
   {
     byte* source = GetTiledPixelAddress(data, x, y, width, 4, 4, 2f);
     int value = source[0] << 8 | source[1];
@@ -82,7 +82,7 @@ internal partial class Module1
     return PackArgb(BlendChannels((byte)(value >> 12 & 7), 7), BlendChannels((byte)(value >> 8 & 15), 15), BlendChannels((byte)(value >> 4 & 15), 15), BlendChannels((byte)(value & 15), 15));
   }
 
-  internal static unsafe uint a(byte* data, int x, int y, int width)
+  internal static unsafe uint ReadRgba8Pixel(byte* data, int x, int y, int width)
   {
     byte* tile = data + (y / 4 * (width / 4) + x / 4) * 64 + (y % 4 * 4 + x % 4) * 2;
     return PackArgb(tile[0], tile[1], tile[32], tile[33]);
@@ -90,7 +90,7 @@ internal partial class Module1
 
   // Writer
 
-  internal static unsafe ContextHandle* c(ContextHandle* writer)
+  internal static unsafe ContextHandle* ConstructContext(ContextHandle* writer)
   {
     NativeVector* vector = (NativeVector*)writer;
     byte* fields = (byte*)writer;
@@ -114,13 +114,13 @@ internal partial class Module1
     return writer;
   }
 
-  internal static unsafe FontHandle* b(FontHandle* processor)
+  internal static unsafe FontHandle* ConstructTagProcessor(FontHandle* processor)
   {
     *(int*)processor = 0;
     return processor;
   }
 
-  internal static unsafe void kz(NativeVector* writer)
+  internal static unsafe void UpdateVertexColors(NativeVector* writer)
   {
     byte* fields = (byte*)writer;
     int mode = GetMode(writer);
@@ -138,35 +138,35 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe float k(NativeVector* writer)
+  internal static unsafe float GetFontHeight(NativeVector* writer)
   {
     return GetHeight((ImageHeader*)GetTable(writer)) * GetScaleY(writer);
   }
 
-  internal static unsafe float l(NativeVector* writer)
+  internal static unsafe float GetFontWidth(NativeVector* writer)
   {
     return GetWidth((ImageHeader*)GetTable(writer)) * GetScaleX(writer);
   }
 
-  internal static unsafe void c(NativeVector* writer, float width, float height)
+  internal static unsafe void SetFontSize(NativeVector* writer, float width, float height)
   {
     ImageHeader* font = (ImageHeader*)GetTable(writer);
     SetScale(writer, width / GetWidth(font), height / GetHeight(font));
   }
 
-  internal static unsafe float f(ContextHandle* writer)
+  internal static unsafe float GetLineHeight(ContextHandle* writer)
   {
     NativeVector* vector = (NativeVector*)writer;
     sbyte lineFeed = *((sbyte*)GetHeaderOffset((ImageHeader*)GetTable(vector)) + 1);
     return lineFeed * GetScaleY(vector) + GetLineSpace(writer);
   }
 
-  internal static unsafe float f(NarrowContextHandle* writer)
+  internal static unsafe float GetLineHeight(NarrowContextHandle* writer)
   {
-    return f((ContextHandle*)writer);
+    return GetLineHeight((ContextHandle*)writer);
   }
 
-  internal static unsafe void kx(NativeVector* writer)
+  internal static unsafe void ClearElements(NativeVector* writer)
   {
     SlotVector* elements = GetElements(writer);
     for (uint index = 0; index < CountElements(elements); index++)
@@ -176,16 +176,16 @@ internal partial class Module1
     *(int*)((byte*)elements + 8) = *(int*)((byte*)elements + 4);
   }
 
-  internal static unsafe SlotEntry** a(ColorBlock* allocator, uint count)
+  internal static unsafe SlotEntry** Allocate(ColorBlock* allocator, uint count)
   {
     if (count > 1073741823u)
     {
-      ax();
+      ThrowLengthError();
     }
     return (SlotEntry**)AllocateMemory(count * 4);
   }
 
-  internal static void ax()
+  internal static void ThrowLengthError()
   {
     throw new InvalidOperationException("The element list is too long.");
   }
@@ -198,7 +198,7 @@ internal partial class Module1
     {
       uint count = CountElements(vector);
       uint capacity = count == 0 ? 8 : count * 2;
-      SlotEntry** storage = a((ColorBlock*)vector, capacity);
+      SlotEntry** storage = Allocate((ColorBlock*)vector, capacity);
       if (fields[1] != null)
       {
         CopyBlock(storage, fields[1], count * 4);
@@ -212,12 +212,12 @@ internal partial class Module1
     fields[2] = fields[2] + 1;
   }
 
-  internal static unsafe float ms(ContextHandle* writer, char* text, int length)
+  internal static unsafe float PrintText(ContextHandle* writer, char* text, int length)
   {
     return Write(writer, (ushort*)text, length, false);
   }
 
-  internal static unsafe float mj(NarrowContextHandle* writer, sbyte* text, int length)
+  internal static unsafe float PrintText(NarrowContextHandle* writer, sbyte* text, int length)
   {
     ushort[] codes = ToCodes(text, length);
     fixed (ushort* first = codes)
@@ -226,12 +226,12 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe void a(ContextHandle* writer, FloatRect* rect, char* text, int length)
+  internal static unsafe void MeasureRect(ContextHandle* writer, FloatRect* rect, char* text, int length)
   {
     Measure(writer, rect, (ushort*)text, length, false, false);
   }
 
-  internal static unsafe void a(NarrowContextHandle* writer, FloatRect* rect, sbyte* text, int length)
+  internal static unsafe void MeasureRect(NarrowContextHandle* writer, FloatRect* rect, sbyte* text, int length)
   {
     ushort[] codes = ToCodes(text, length);
     fixed (ushort* first = codes)
@@ -240,31 +240,31 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe float b(ContextHandle* writer, char* text, int length)
+  internal static unsafe float MeasureWidth(ContextHandle* writer, char* text, int length)
   {
     FloatRect rect;
-    a(writer, &rect, text, length);
+    MeasureRect(writer, &rect, text, length);
     return GetRectWidth(&rect);
   }
 
-  internal static unsafe float b(NarrowContextHandle* writer, sbyte* text, int length)
+  internal static unsafe float MeasureWidth(NarrowContextHandle* writer, sbyte* text, int length)
   {
     FloatRect rect;
-    a(writer, &rect, text, length);
+    MeasureRect(writer, &rect, text, length);
     return GetRectWidth(&rect);
   }
 
-  internal static unsafe float a(ContextHandle* writer, char* text, int length)
+  internal static unsafe float MeasureHeight(ContextHandle* writer, char* text, int length)
   {
     FloatRect rect;
-    a(writer, &rect, text, length);
+    MeasureRect(writer, &rect, text, length);
     return GetRectHeight(&rect);
   }
 
-  internal static unsafe float a(NarrowContextHandle* writer, sbyte* text, int length)
+  internal static unsafe float MeasureHeight(NarrowContextHandle* writer, sbyte* text, int length)
   {
     FloatRect rect;
-    a(writer, &rect, text, length);
+    MeasureRect(writer, &rect, text, length);
     return GetRectHeight(&rect);
   }
 
@@ -385,7 +385,7 @@ internal partial class Module1
       float y = GetCursorY(vector);
       if (rect != null)
       {
-        Union(rect, SetRect(&box, x, y, x + advance, y + k(vector)));
+        Union(rect, SetRect(&box, x, y, x + advance, y + GetFontHeight(vector)));
       }
       else
       {
@@ -420,7 +420,7 @@ internal partial class Module1
 
   // Streaming (build only)
 
-  internal static unsafe uint a(StreamBuffer.BufferSegment* segment, StreamBuffer.ReadStream* stream)
+  internal static unsafe uint AppendPending(StreamBuffer.BufferSegment* segment, StreamBuffer.ReadStream* stream)
   {
     uint count = Min(GetPendingBytes(stream), GetAvailableBytes(segment));
     AppendSegment(segment, stream, count);
@@ -430,7 +430,7 @@ internal partial class Module1
 
   // Decodes a piece of a stream as DecodeHuffman reads it whole; the state carries over between
   // pieces: the header bytes, the tree, an unfinished 32-bit word, node and output word.
-  internal static unsafe void a(DecoderState* state, void* data, uint length)
+  internal static unsafe void DecodeHuffmanPiece(DecoderState* state, void* data, uint length)
   {
     byte* fields = (byte*)state;
     byte* source = (byte*)data;

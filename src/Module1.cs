@@ -411,15 +411,15 @@ internal partial class Module1
       }
       case 4:
       {
-        return c(data, x, y, width);
+        return ReadRgb565Pixel(data, x, y, width);
       }
       case 5:
       {
-        return b(data, x, y, width);
+        return ReadRgb5A3Pixel(data, x, y, width);
       }
       case 6:
       {
-        return a(data, x, y, width);
+        return ReadRgba8Pixel(data, x, y, width);
       }
       default:
       {
@@ -570,8 +570,8 @@ internal partial class Module1
 
   internal static unsafe void LoadGlyphRecord(ChunkContext* context, RawRecord* record, ushort code)
   {
-    ushort index = c((ImageHeader*)context, code);
-    a(context, record, index);
+    ushort index = GetGlyphIndex((ImageHeader*)context, code);
+    LoadGlyphRecordByIndex(context, record, index);
   }
 
   internal static unsafe void* AddOffset(void* pointer, uint offset)
@@ -947,7 +947,7 @@ internal partial class Module1
   {
     byte* fields = (byte*)stream;
     int* parts = (int*)segment;
-    uint pending = a(segment, stream);
+    uint pending = AppendPending(segment, stream);
     if (pending == 0)
     {
       *(int*)(fields + 12) = *(int*)(fields + 80);
@@ -1043,7 +1043,7 @@ internal partial class Module1
     }
     void* source = (void*)head;
     parts[1] = (int)(head + count);
-    a(*(DecoderState**)(fields + 56), source, count);
+    DecodeHuffmanPiece(*(DecoderState**)(fields + 56), source, count);
     uint remaining = (uint)(*(int*)(fields + 84));
     uint consumed;
     if (count > remaining)
@@ -1505,7 +1505,7 @@ internal partial class Module1
   internal static unsafe void SetAlpha(NativeVector* writer, byte alpha)
   {
     *((byte*)writer + 66) = alpha;
-    kz(writer);
+    UpdateVertexColors(writer);
   }
 
   internal static unsafe byte GetAlpha(NativeVector* writer)
@@ -1516,7 +1516,7 @@ internal partial class Module1
   internal static unsafe void SetMode(NativeVector* writer, int mode)
   {
     *(int*)((byte*)writer + 32) = mode;
-    kz(writer);
+    UpdateVertexColors(writer);
   }
 
   internal static unsafe int GetMode(NativeVector* writer)
@@ -1794,9 +1794,9 @@ internal partial class Module1
     }
     if (1073741823u < count)
     {
-      ax();
+      ThrowLengthError();
     }
-    SlotEntry** storage = a((ColorBlock*)vector, count);
+    SlotEntry** storage = Allocate((ColorBlock*)vector, count);
     *(SlotEntry***)((byte*)vector + 4) = storage;
     *(SlotEntry***)((byte*)vector + 8) = storage;
     *(SlotEntry***)((byte*)vector + 12) = storage + count;
@@ -2352,7 +2352,7 @@ internal partial class Module1
         ProcessTab(processor, context);
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
-        values[3] = (float)((double)k(writer) + (double)values[1]);
+        values[3] = (float)((double)GetFontHeight(writer) + (double)values[1]);
         Normalize(rect);
         return 1;
       }
@@ -2362,10 +2362,10 @@ internal partial class Module1
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
         float x = *(float*)((byte*)context + 8);
-        float y = (float)(f(*(NarrowContextHandle**)context) + (double)GetCursorY(writer));
+        float y = (float)(GetLineHeight(*(NarrowContextHandle**)context) + (double)GetCursorY(writer));
         SetCursor(writer, x, y);
         values[0] = GetCursorX(writer);
-        values[3] = (float)((double)GetCursorY(writer) + (double)k(writer));
+        values[3] = (float)((double)GetCursorY(writer) + (double)GetFontHeight(writer));
         Normalize(rect);
         return 3;
       }
@@ -2380,7 +2380,7 @@ internal partial class Module1
   {
     NarrowContextHandle* writer = *(NarrowContextHandle**)context;
     float x = *(float*)((byte*)context + 8);
-    float y = (float)(f(writer) + (double)GetCursorY((NativeVector*)writer));
+    float y = (float)(GetLineHeight(writer) + (double)GetCursorY((NativeVector*)writer));
     SetCursor((NativeVector*)writer, x, y);
   }
 
@@ -2397,7 +2397,7 @@ internal partial class Module1
       }
       else
       {
-        charWidth = l((NativeVector*)writer);
+        charWidth = GetFontWidth((NativeVector*)writer);
       }
       float step = (float)((double)(float)tabWidth * (double)charWidth);
       float origin = *(float*)((byte*)context + 8);
@@ -2439,7 +2439,7 @@ internal partial class Module1
         ProcessTab(processor, context);
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
-        values[3] = (float)((double)k(writer) + (double)values[1]);
+        values[3] = (float)((double)GetFontHeight(writer) + (double)values[1]);
         Normalize(rect);
         return 1;
       }
@@ -2449,10 +2449,10 @@ internal partial class Module1
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
         float x = *(float*)((byte*)context + 8);
-        float y = (float)(f(*(ContextHandle**)context) + (double)GetCursorY(writer));
+        float y = (float)(GetLineHeight(*(ContextHandle**)context) + (double)GetCursorY(writer));
         SetCursor(writer, x, y);
         values[0] = GetCursorX(writer);
-        values[3] = (float)((double)GetCursorY(writer) + (double)k(writer));
+        values[3] = (float)((double)GetCursorY(writer) + (double)GetFontHeight(writer));
         Normalize(rect);
         return 3;
       }
@@ -2467,7 +2467,7 @@ internal partial class Module1
   {
     ContextHandle* writer = *(ContextHandle**)context;
     float x = *(float*)((byte*)context + 8);
-    float y = (float)(f(writer) + (double)GetCursorY((NativeVector*)writer));
+    float y = (float)(GetLineHeight(writer) + (double)GetCursorY((NativeVector*)writer));
     SetCursor((NativeVector*)writer, x, y);
   }
 
@@ -2484,7 +2484,7 @@ internal partial class Module1
       }
       else
       {
-        charWidth = l((NativeVector*)writer);
+        charWidth = GetFontWidth((NativeVector*)writer);
       }
       float step = (float)((double)(float)tabWidth * (double)charWidth);
       float origin = *(float*)((byte*)context + 8);
@@ -2683,7 +2683,7 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    return b(writer, text, (int)length);
+    return MeasureWidth(writer, text, (int)length);
   }
 
   internal static unsafe float MeasureHeight(NarrowContextHandle* writer, sbyte* text)
@@ -2694,7 +2694,7 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    return a(writer, text, (int)length);
+    return MeasureHeight(writer, text, (int)length);
   }
 
   internal static unsafe void MeasureRect(NarrowContextHandle* writer, FloatRect* rect, sbyte* text)
@@ -2705,7 +2705,7 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    a(writer, rect, text, (int)length);
+    MeasureRect(writer, rect, text, (int)length);
   }
 
   internal static unsafe float Print(NarrowContextHandle* writer, sbyte* text)
@@ -2716,44 +2716,44 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    kx((NativeVector*)writer);
-    float width = mj(writer, text, (int)length);
+    ClearElements((NativeVector*)writer);
+    float width = PrintText(writer, text, (int)length);
     SetCursor((NativeVector*)writer, GetCursorX((NativeVector*)writer), GetCursorY((NativeVector*)writer));
     return width;
   }
 
   internal static unsafe float Print(NarrowContextHandle* writer, sbyte* text, int length)
   {
-    kx((NativeVector*)writer);
-    float width = mj(writer, text, length);
+    ClearElements((NativeVector*)writer);
+    float width = PrintText(writer, text, length);
     SetCursor((NativeVector*)writer, GetCursorX((NativeVector*)writer), GetCursorY((NativeVector*)writer));
     return width;
   }
 
   internal static unsafe void* ResetNarrowBuffer(uint size)
   {
-    sbyte* previous = @do;
-    @do = null;
-    dt = size;
+    sbyte* previous = narrowBuffer;
+    narrowBuffer = null;
+    narrowBufferSize = size;
     return previous;
   }
 
   internal static unsafe void* SetNarrowBuffer(sbyte* buffer, uint size)
   {
-    sbyte* previous = @do;
-    @do = buffer;
-    dt = size;
+    sbyte* previous = narrowBuffer;
+    narrowBuffer = buffer;
+    narrowBufferSize = size;
     return previous;
   }
 
   internal static uint GetNarrowBufferSize()
   {
-    return dt;
+    return narrowBufferSize;
   }
 
   internal static unsafe void* GetNarrowBuffer()
   {
-    return @do;
+    return narrowBuffer;
   }
 
   internal static unsafe void DestroyContext(ContextHandle* writer)
@@ -2819,7 +2819,7 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    return b(writer, text, (int)length);
+    return MeasureWidth(writer, text, (int)length);
   }
 
   internal static unsafe float MeasureHeight(ContextHandle* writer, char* text)
@@ -2830,7 +2830,7 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    return a(writer, text, (int)length);
+    return MeasureHeight(writer, text, (int)length);
   }
 
   internal static unsafe void MeasureRect(ContextHandle* writer, FloatRect* rect, char* text)
@@ -2841,41 +2841,41 @@ internal partial class Module1
       end++;
     }
     uint length = (uint)(end - text);
-    a(writer, rect, text, (int)length);
+    MeasureRect(writer, rect, text, (int)length);
   }
 
   internal static unsafe float Print(ContextHandle* writer, char* text, int length)
   {
-    kx((NativeVector*)writer);
-    float width = ms(writer, text, length);
+    ClearElements((NativeVector*)writer);
+    float width = PrintText(writer, text, length);
     SetCursor((NativeVector*)writer, GetCursorX((NativeVector*)writer), GetCursorY((NativeVector*)writer));
     return width;
   }
 
   internal static unsafe void* ResetWideBuffer(uint size)
   {
-    char* previous = dq;
-    dq = null;
-    ds = size;
+    char* previous = wideBuffer;
+    wideBuffer = null;
+    wideBufferSize = size;
     return previous;
   }
 
   internal static unsafe void* SetWideBuffer(char* buffer, uint size)
   {
-    char* previous = dq;
-    dq = buffer;
-    ds = size;
+    char* previous = wideBuffer;
+    wideBuffer = buffer;
+    wideBufferSize = size;
     return previous;
   }
 
   internal static uint GetWideBufferSize()
   {
-    return ds;
+    return wideBufferSize;
   }
 
   internal static unsafe void* GetWideBuffer()
   {
-    return dq;
+    return wideBuffer;
   }
 
   internal static unsafe ConstSlotIterator* GetBeginIterator(SlotVector* vector, ConstSlotIterator* iterator)

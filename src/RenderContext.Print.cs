@@ -33,7 +33,7 @@ public unsafe partial class RenderContext
     {
         if (textWriter != null)
         {
-            Module1.kx((NativeVector*)textWriter);
+            Module1.ClearElements((NativeVector*)textWriter);
             Module1.AlignCursor(textWriter, 1);
             textWriter = null;
         }

@@ -18,7 +18,7 @@ public unsafe partial class RenderContext : IDisposable
             // A failed allocation leaves the handle null instead of throwing, and later calls
             // still receive that null.
             if (nw4r_font_TextWriterPtr != null)
-                textWriter = Module1.c(nw4r_font_TextWriterPtr);
+                textWriter = Module1.ConstructContext(nw4r_font_TextWriterPtr);
             else
                 textWriter = (ContextHandle*)0;
         }
@@ -35,7 +35,7 @@ public unsafe partial class RenderContext : IDisposable
         try
         {
             if (nw4r_font_ResFontPtr != null)
-                nw4r_font_ResFont = Module1.b(nw4r_font_ResFontPtr);
+                nw4r_font_ResFont = Module1.ConstructTagProcessor(nw4r_font_ResFontPtr);
             else
                 nw4r_font_ResFont = (FontHandle*)0;
         }
@@ -91,7 +91,7 @@ public unsafe partial class RenderContext : IDisposable
 
     public void SetSize(float width, float height)
     {
-        Module1.c((NativeVector*)textWriter, width, height);
+        Module1.SetFontSize((NativeVector*)textWriter, width, height);
     }
 
     public void SetPoint(float x, float y)
@@ -101,12 +101,12 @@ public unsafe partial class RenderContext : IDisposable
 
     public float GetWidth()
     {
-        return Module1.l((NativeVector*)textWriter);
+        return Module1.GetFontWidth((NativeVector*)textWriter);
     }
 
     public float GetHeight()
     {
-        return Module1.k((NativeVector*)textWriter);
+        return Module1.GetFontHeight((NativeVector*)textWriter);
     }
 
     public void Release()

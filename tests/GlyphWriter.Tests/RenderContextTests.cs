@@ -128,7 +128,7 @@ public class RenderContextTests : IDisposable
     [Fact]
     public unsafe void NarrowWriterReadsShiftJis()
     {
-        var writer = (NarrowContextHandle*)Module1.c((ContextHandle*)Module1.AllocateMemory(112));
+        var writer = (NarrowContextHandle*)Module1.ConstructContext((ContextHandle*)Module1.AllocateMemory(112));
         Module1.SetTable((NativeVector*)writer, table.GetHandle());
         sbyte[] text = { (sbyte)'A', unchecked((sbyte)0x82), unchecked((sbyte)0xA0), (sbyte)'\n', (sbyte)'b', 0 };
         fixed (sbyte* bytes = text)
@@ -147,7 +147,7 @@ public class RenderContextTests : IDisposable
             Assert.Equal(cellX[i], *(ushort*)(element + 20));
             Assert.Equal(y[i], *(float*)(element + 28));
         }
-        Module1.kx((NativeVector*)writer);
+        Module1.ClearElements((NativeVector*)writer);
         Module1.AlignCursor((ContextHandle*)writer, 1);
     }
 

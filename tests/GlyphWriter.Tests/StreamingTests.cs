@@ -23,7 +23,7 @@ public unsafe class StreamingTests
         {
             Module1.InitializeDecoder(state, target);
             for (int offset = 0; offset < stream.Length; offset += piece)
-                Module1.a(state, source + offset, (uint)Math.Min(piece, stream.Length - offset));
+                Module1.DecodeHuffmanPiece(state, source + offset, (uint)Math.Min(piece, stream.Length - offset));
         }
         Module1.FreeNativeBlock(state);
         return output;
@@ -54,11 +54,11 @@ public unsafe class StreamingTests
         var segment = Module1.GetBitBuffer(stream);
         Module1.AssignSegment(segment, data, 10);
         Module1.SetCopyState(stream, 16, 7);
-        Assert.Equal(6u, Module1.a(segment, stream));
+        Assert.Equal(6u, Module1.AppendPending(segment, stream));
         Assert.Equal(10, (byte*)Module1.GetWritePointer(stream) - buffer);
         for (int i = 0; i < 10; i++) Assert.Equal(i + 1, buffer[i]);
         Module1.AssignSegment(segment, data + 10, 6);
-        Assert.Equal(0u, Module1.a(segment, stream));
+        Assert.Equal(0u, Module1.AppendPending(segment, stream));
         Assert.Equal(16, buffer[15]);
         Assert.Equal(0u, Module1.GetAvailableBytes(segment));
         Module1.FreeNativeBlock(stream);
