@@ -48,8 +48,8 @@ public unsafe partial class MeshTable
         fields[8] = ((byte*)info)[21];
         fields[9] = ((byte*)info)[20];
         fields[10] = ((byte*)info)[22];
-        glyphDataPointer = (IntPtr)Module1.ConvertImageRows(Module1.GetImageRows(font));
-        baseTGAFont = font;
+        convertedSheets = (IntPtr)Module1.ConvertImageRows(Module1.GetImageRows(font));
+        this.font = font;
         return true;
     }
 
@@ -64,13 +64,13 @@ public unsafe partial class MeshTable
 
     void Finalize()
     {
-        if (baseTGAFont != null)
+        if (font != null)
         {
-            Module1.FreeNativeBlock((void*)glyphDataPointer);
-            Module1.FreeNativeBlock(Module1.DetachResource((ResourceFont*)baseTGAFont));
-            Module1.FreeNativeBlock(baseTGAFont);
-            glyphDataPointer = IntPtr.Zero;
-            baseTGAFont = null;
+            Module1.FreeNativeBlock((void*)convertedSheets);
+            Module1.FreeNativeBlock(Module1.DetachResource((ResourceFont*)font));
+            Module1.FreeNativeBlock(font);
+            convertedSheets = IntPtr.Zero;
+            font = null;
         }
     }
 }

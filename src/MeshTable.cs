@@ -2,12 +2,12 @@ using System;
 
 public unsafe partial class MeshTable
 {
-    internal ImageHeader* baseTGAFont;
+    internal ImageHeader* font;
     IntPtr widthDataPointer;
-    IntPtr glyphDataPointer;
+    IntPtr convertedSheets;
 
     public MeshTable() {
-        baseTGAFont = (ImageHeader*)0;
+        font = null;
     }
 
     /// <summary>
@@ -27,45 +27,43 @@ public unsafe partial class MeshTable
 
     public TableEntry[] ReadEntries()
     {
-        ImageRows* glyphData = Module1.GetImageRows(baseTGAFont);
-        byte* glyphBytes = (byte*)glyphData;
+        byte* rows = (byte*)Module1.GetImageRows(font);
 
         // The entry count is a 16-bit value at byte 8 of the row block, so a count of zero yields
         // an empty array.
-        TableEntry[] outputGlyphs = new TableEntry[*(ushort*)(glyphBytes + 8)];
+        TableEntry[] entries = new TableEntry[*(ushort*)(rows + 8)];
 
         // Byte 4 holds the per-entry stride, which is also the byte length copied for each entry.
-        int currentGlyphStep = *(int*)(glyphBytes + 4);
-        for (int i = 0; i < outputGlyphs.Length; i++)
+        int stride = *(int*)(rows + 4);
+        for (int i = 0; i < entries.Length; i++)
         {
             // Entry i starts at base plus stride times i, where the base pointer is the 32-bit
             // value at byte 20; with stride 64, entry 3 starts 192 bytes in.
-            byte* glyphBitmap = (byte*)(currentGlyphStep * i + *(int*)(glyphBytes + 20));
-            outputGlyphs[i] = new TableEntry();
+            byte* sheet = (byte*)(stride * i + *(int*)(rows + 20));
+            entries[i] = new TableEntry();
             // Kind and Flags come from the shared header, so every entry gets the same two values.
-            outputGlyphs[i].Kind = *(ushort*)(glyphBytes + 16);
-            outputGlyphs[i].Flags = *(ushort*)(glyphBytes + 18);
-            IntPtr cellDataPointer = new IntPtr(glyphBitmap);
-            outputGlyphs[i].Address = cellDataPointer;
+            entries[i].Kind = *(ushort*)(rows + 16);
+            entries[i].Flags = *(ushort*)(rows + 18);
+            entries[i].Address = new IntPtr(sheet);
             // convert raw data to byte array
-            outputGlyphs[i].Data = new byte[*(int*)(glyphBytes + 4)];
+            entries[i].Data = new byte[*(int*)(rows + 4)];
             uint byteCounter = 0;
-            currentGlyphStep = *(int*)(glyphBytes + 4);
+            stride = *(int*)(rows + 4);
             // The stride is reread on each pass, so the copy length follows whatever the native
             // block holds at that moment.
-            while (byteCounter < (uint)currentGlyphStep)
+            while (byteCounter < (uint)stride)
             {
-                outputGlyphs[i].Data[byteCounter] = glyphBitmap[byteCounter];
+                entries[i].Data[byteCounter] = sheet[byteCounter];
                 byteCounter++;
-                currentGlyphStep = *(int*)(glyphBytes + 4);
+                stride = *(int*)(rows + 4);
             }
         }
-        return outputGlyphs;
+        return entries;
     }
 
     public unsafe NativeTableHandle* GetHandle()
     {
-        return (NativeTableHandle*)(baseTGAFont);
+        return (NativeTableHandle*)font;
     }
 
     public enum Priority

@@ -37,10 +37,10 @@ public unsafe partial class RenderContext
             Module1.AlignCursor(textWriter, 1);
             textWriter = null;
         }
-        if (nw4r_font_ResFont != null)
+        if (tagProcessor != null)
         {
-            Module1.FreeNativeBlock(nw4r_font_ResFont);
-            nw4r_font_ResFont = null;
+            Module1.FreeNativeBlock(tagProcessor);
+            tagProcessor = null;
         }
     }
 }

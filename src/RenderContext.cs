@@ -3,50 +3,50 @@ using System;
 public unsafe partial class RenderContext : IDisposable
 {
     ContextHandle* textWriter;
-    FontHandle* nw4r_font_ResFont;
+    FontHandle* tagProcessor;
 
-    MeshTable nw4r_gf_WrappedTGAFont;
+    MeshTable table;
     IPlacer placer;
 
     public RenderContext(IPlacer placer)
     {
         // 112 bytes are reserved for the writer before it is constructed in place.
-        ContextHandle* nw4r_font_TextWriterPtr = (ContextHandle*)Module1.AllocateMemory((uint)112);
+        ContextHandle* writerBlock = (ContextHandle*)Module1.AllocateMemory(112);
 
         try
         {
             // A failed allocation leaves the handle null instead of throwing, and later calls
             // still receive that null.
-            if (nw4r_font_TextWriterPtr != null)
-                textWriter = Module1.ConstructContext(nw4r_font_TextWriterPtr);
+            if (writerBlock != null)
+                textWriter = Module1.ConstructContext(writerBlock);
             else
-                textWriter = (ContextHandle*)0;
+                textWriter = null;
         }
         catch
         {
             // If construction throws, the raw block is freed before rethrowing so it does not
             // leak.
-            Module1.FreeNativeBlock(nw4r_font_TextWriterPtr);
+            Module1.FreeNativeBlock(writerBlock);
             throw;
         }
 
-        FontHandle* nw4r_font_ResFontPtr = (FontHandle*)Module1.AllocateMemory((uint)4);
+        FontHandle* processorBlock = (FontHandle*)Module1.AllocateMemory(4);
 
         try
         {
-            if (nw4r_font_ResFontPtr != null)
-                nw4r_font_ResFont = Module1.ConstructTagProcessor(nw4r_font_ResFontPtr);
+            if (processorBlock != null)
+                tagProcessor = Module1.ConstructTagProcessor(processorBlock);
             else
-                nw4r_font_ResFont = (FontHandle*)0;
+                tagProcessor = null;
         }
         catch
         {
-            Module1.FreeNativeBlock(nw4r_font_ResFontPtr);
+            Module1.FreeNativeBlock(processorBlock);
             throw;
         }
 
         // The writer is bound to the font only after both objects exist.
-        Module1.SetTagProcessor(textWriter, nw4r_font_ResFont);
+        Module1.SetTagProcessor(textWriter, tagProcessor);
 
         this.placer = placer;
     }
@@ -61,12 +61,12 @@ public unsafe partial class RenderContext : IDisposable
         Module1.SetTable((NativeVector*)textWriter, setIt.GetHandle());
         // A reference to the table is kept so GetTable returns it and its native data stays
         // reachable while the writer uses it.
-        nw4r_gf_WrappedTGAFont = setIt;
+        table = setIt;
     }
 
     public MeshTable GetTable()
     {
-        return nw4r_gf_WrappedTGAFont;
+        return table;
     }
 
     public void SetSpeed(float speed)

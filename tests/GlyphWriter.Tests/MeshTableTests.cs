@@ -62,6 +62,6 @@ public class MeshTableTests
         Assert.True(table.Load(FontBuilder.Build(6, (s, x, y) => 0xFF123456)));
         Assert.Equal(0xFF123456, Pixel(table.ReadEntries()[1], 3, 3));
         table.Release();
-        unsafe { Assert.True(table.baseTGAFont == null); }
+        unsafe { Assert.True(table.font == null); }
     }
 }
