@@ -7,7 +7,7 @@ internal struct ColorBlock
     /// The body is empty, so the destination is left unchanged.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe void Assign(ColorBlock* __return_buffer, ColorBlock* param_1)
+    public static unsafe void Assign(ColorBlock* target, ColorBlock* source)
     {
     }
 }

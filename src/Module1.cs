@@ -306,12 +306,12 @@ internal partial class Module1
 
   internal static byte BlendChannels(byte value, byte maximum)
   {
-    return (byte)((uint)((double)value / (double)maximum * 255d) & 255u);
+    return (byte)((uint)(value / (double)maximum * 255d) & 255u);
   }
 
   internal static unsafe byte* GetTiledPixelAddress(byte* data, int x, int y, int width, int tileWidth, int tileHeight, float bytesPerPixel)
   {
-    return data + (width / tileWidth * (y / tileHeight) + x / tileWidth) * 32 + (int)((double)(float)(y % tileHeight * tileWidth + x % tileWidth) * (double)bytesPerPixel);
+    return data + (width / tileWidth * (y / tileHeight) + x / tileWidth) * 32 + (int)((double)(float)(y % tileHeight * tileWidth + x % tileWidth) * bytesPerPixel);
   }
 
   internal static int GetPixelOffset(ushort format, int x, int y, int width)
@@ -1618,15 +1618,15 @@ internal partial class Module1
 
   internal static unsafe void MoveCursor(NativeVector* writer, float x, float y)
   {
-    *(float*)((byte*)writer + 44) = (float)((double)x + (double)(*(float*)((byte*)writer + 44)));
-    *(float*)((byte*)writer + 48) = (float)((double)(*(float*)((byte*)writer + 48)) + (double)y);
+    *(float*)((byte*)writer + 44) = x + *(float*)((byte*)writer + 44);
+    *(float*)((byte*)writer + 48) = *(float*)((byte*)writer + 48) + y;
   }
 
   internal static unsafe void MoveCursor(NativeVector* writer, float x, float y, float z)
   {
-    *(float*)((byte*)writer + 44) = (float)((double)x + (double)(*(float*)((byte*)writer + 44)));
-    *(float*)((byte*)writer + 48) = (float)((double)(*(float*)((byte*)writer + 48)) + (double)y);
-    *(float*)((byte*)writer + 52) = (float)((double)(*(float*)((byte*)writer + 52)) + (double)z);
+    *(float*)((byte*)writer + 44) = x + *(float*)((byte*)writer + 44);
+    *(float*)((byte*)writer + 48) = *(float*)((byte*)writer + 48) + y;
+    *(float*)((byte*)writer + 52) = *(float*)((byte*)writer + 52) + z;
   }
 
   internal static unsafe void SetCursorX(NativeVector* writer, float x)
@@ -1646,17 +1646,17 @@ internal partial class Module1
 
   internal static unsafe void MoveCursorX(NativeVector* writer, float x)
   {
-    *(float*)((byte*)writer + 44) = (float)((double)x + (double)(*(float*)((byte*)writer + 44)));
+    *(float*)((byte*)writer + 44) = x + *(float*)((byte*)writer + 44);
   }
 
   internal static unsafe void MoveCursorY(NativeVector* writer, float y)
   {
-    *(float*)((byte*)writer + 48) = (float)((double)y + (double)(*(float*)((byte*)writer + 48)));
+    *(float*)((byte*)writer + 48) = y + *(float*)((byte*)writer + 48);
   }
 
   internal static unsafe void MoveCursorZ(NativeVector* writer, float z)
   {
-    *(float*)((byte*)writer + 52) = (float)((double)z + (double)(*(float*)((byte*)writer + 52)));
+    *(float*)((byte*)writer + 52) = z + *(float*)((byte*)writer + 52);
   }
 
   internal static unsafe float GetCursorX(NativeVector* writer)
@@ -2352,7 +2352,7 @@ internal partial class Module1
         ProcessTab(processor, context);
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
-        values[3] = (float)((double)GetFontHeight(writer) + (double)values[1]);
+        values[3] = GetFontHeight(writer) + values[1];
         Normalize(rect);
         return 1;
       }
@@ -2362,10 +2362,10 @@ internal partial class Module1
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
         float x = *(float*)((byte*)context + 8);
-        float y = (float)(GetLineHeight(*(NarrowContextHandle**)context) + (double)GetCursorY(writer));
+        float y = GetLineHeight(*(NarrowContextHandle**)context) + GetCursorY(writer);
         SetCursor(writer, x, y);
         values[0] = GetCursorX(writer);
-        values[3] = (float)((double)GetCursorY(writer) + (double)GetFontHeight(writer));
+        values[3] = GetCursorY(writer) + GetFontHeight(writer);
         Normalize(rect);
         return 3;
       }
@@ -2380,7 +2380,7 @@ internal partial class Module1
   {
     NarrowContextHandle* writer = *(NarrowContextHandle**)context;
     float x = *(float*)((byte*)context + 8);
-    float y = (float)(GetLineHeight(writer) + (double)GetCursorY((NativeVector*)writer));
+    float y = GetLineHeight(writer) + GetCursorY((NativeVector*)writer);
     SetCursor((NativeVector*)writer, x, y);
   }
 
@@ -2399,10 +2399,10 @@ internal partial class Module1
       {
         charWidth = GetFontWidth((NativeVector*)writer);
       }
-      float step = (float)((double)(float)tabWidth * (double)charWidth);
+      float step = tabWidth * charWidth;
       float origin = *(float*)((byte*)context + 8);
-      int stops = (int)((double)(float)((double)GetCursorX((NativeVector*)writer) - (double)origin) / (double)step) + 1;
-      SetCursorX((NativeVector*)writer, (float)((double)(float)stops * (double)step + origin));
+      int stops = (int)((double)(GetCursorX((NativeVector*)writer) - origin) / step) + 1;
+      SetCursorX((NativeVector*)writer, (float)((double)(float)stops * step + origin));
     }
   }
 
@@ -2439,7 +2439,7 @@ internal partial class Module1
         ProcessTab(processor, context);
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
-        values[3] = (float)((double)GetFontHeight(writer) + (double)values[1]);
+        values[3] = GetFontHeight(writer) + values[1];
         Normalize(rect);
         return 1;
       }
@@ -2449,10 +2449,10 @@ internal partial class Module1
         values[2] = GetCursorX(writer);
         values[1] = GetCursorY(writer);
         float x = *(float*)((byte*)context + 8);
-        float y = (float)(GetLineHeight(*(ContextHandle**)context) + (double)GetCursorY(writer));
+        float y = GetLineHeight(*(ContextHandle**)context) + GetCursorY(writer);
         SetCursor(writer, x, y);
         values[0] = GetCursorX(writer);
-        values[3] = (float)((double)GetCursorY(writer) + (double)GetFontHeight(writer));
+        values[3] = GetCursorY(writer) + GetFontHeight(writer);
         Normalize(rect);
         return 3;
       }
@@ -2467,7 +2467,7 @@ internal partial class Module1
   {
     ContextHandle* writer = *(ContextHandle**)context;
     float x = *(float*)((byte*)context + 8);
-    float y = (float)(GetLineHeight(writer) + (double)GetCursorY((NativeVector*)writer));
+    float y = GetLineHeight(writer) + GetCursorY((NativeVector*)writer);
     SetCursor((NativeVector*)writer, x, y);
   }
 
@@ -2486,10 +2486,10 @@ internal partial class Module1
       {
         charWidth = GetFontWidth((NativeVector*)writer);
       }
-      float step = (float)((double)(float)tabWidth * (double)charWidth);
+      float step = tabWidth * charWidth;
       float origin = *(float*)((byte*)context + 8);
-      int stops = (int)((double)(float)((double)GetCursorX((NativeVector*)writer) - (double)origin) / (double)step) + 1;
-      SetCursorX((NativeVector*)writer, (float)((double)(float)stops * (double)step + origin));
+      int stops = (int)((double)(GetCursorX((NativeVector*)writer) - origin) / step) + 1;
+      SetCursorX((NativeVector*)writer, (float)((double)(float)stops * step + origin));
     }
   }
 
@@ -2539,13 +2539,13 @@ internal partial class Module1
   internal static unsafe float GetRectWidth(FloatRect* rect)
   {
     float* values = (float*)rect;
-    return (float)((double)values[2] - (double)values[0]);
+    return values[2] - values[0];
   }
 
   internal static unsafe float GetRectHeight(FloatRect* rect)
   {
     float* values = (float*)rect;
-    return (float)((double)values[3] - (double)values[1]);
+    return values[3] - values[1];
   }
 
   internal static unsafe int FormatString(sbyte* buffer, uint size, sbyte* format, sbyte* arguments)
@@ -2907,7 +2907,7 @@ internal partial class Module1
   internal static float Min(float first, float second)
   {
     float result;
-    if ((double)first > (double)second)
+    if (first > second)
     {
       result = second;
     }
@@ -2921,7 +2921,7 @@ internal partial class Module1
   internal static float Max(float first, float second)
   {
     float result;
-    if ((double)first < (double)second)
+    if (first < second)
     {
       result = second;
     }

@@ -11,7 +11,7 @@ internal struct ValueSlot
     /// Nothing is written into the return buffer.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe void Reset(ValueSlot* __return_buffer)
+    public static unsafe void Reset(ValueSlot* target)
     {
     }
 }

@@ -4,9 +4,9 @@
 internal struct VectorPair
 {
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe void CopyFrom(VectorPair* __return_buffer, VectorPair* param_1)
+    public static unsafe void CopyFrom(VectorPair* target, VectorPair* source)
     {
         // The whole copy is delegated to the native routine.
-        Module1.CopyVectorPair(__return_buffer, param_1);
+        Module1.CopyVectorPair(target, source);
     }
 }
