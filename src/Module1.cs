@@ -820,16 +820,7 @@ internal partial class Module1
   {
     int* parts = (int*)segment;
     *(int*)((byte*)stream + 24) = *(int*)((byte*)stream + 24) + (parts[4] - parts[3] + parts[1] - parts[0]);
-    int result;
-    if (!FlushBuffer(segment, stream, size))
-    {
-      result = 2;
-    }
-    else
-    {
-      result = 0;
-    }
-    return result;
+    return FlushBuffer(segment, stream, size) ? 0 : 2;
   }
 
   internal static unsafe int ProcessNextTag(StreamBuffer.ReadStream* stream, StreamBuffer.BufferSegment* segment)
@@ -845,16 +836,7 @@ internal partial class Module1
     if ((uint)(parts[5] + parts[2] - (int)head - (int)tail) < 8u)
     {
       *(int*)(fields + 24) = *(int*)(fields + 24) + ((int)head - parts[3] - parts[0] + (int)tail);
-      int result;
-      if (!FlushBuffer(segment, stream, 8u))
-      {
-        result = 2;
-      }
-      else
-      {
-        result = 0;
-      }
-      return result;
+      return FlushBuffer(segment, stream, 8u) ? 0 : 2;
     }
     byte* tag = fields + 16;
     CopyIntoRingBuffer(segment, tag, 8u);
@@ -906,16 +888,7 @@ internal partial class Module1
     if ((uint)(parts[5] + parts[2] - (int)head - (int)tail) < 16u)
     {
       *(int*)(fields + 24) = *(int*)(fields + 24) + ((int)head - parts[3] - parts[0] + (int)tail);
-      int result;
-      if (!FlushBuffer(segment, stream, 16u))
-      {
-        result = 2;
-      }
-      else
-      {
-        result = 0;
-      }
-      return result;
+      return FlushBuffer(segment, stream, 16u) ? 0 : 2;
     }
     byte* position = *(byte**)(fields + 76);
     if ((uint)(*(byte**)(fields + 72) - position) < 16u)
@@ -954,16 +927,7 @@ internal partial class Module1
       return 3;
     }
     *(int*)(fields + 24) = *(int*)(fields + 24) + (parts[4] - parts[3] + parts[1] - parts[0]);
-    int result;
-    if (!FlushBuffer(segment, stream, pending))
-    {
-      result = 2;
-    }
-    else
-    {
-      result = 0;
-    }
-    return result;
+    return FlushBuffer(segment, stream, pending) ? 0 : 2;
   }
 
   internal static unsafe int ProcessPartialBlock(StreamBuffer.ReadStream* stream, StreamBuffer.BufferSegment* segment)
@@ -1013,16 +977,7 @@ internal partial class Module1
       return 3;
     }
     *(int*)(fields + 24) = *(int*)(fields + 24) + (parts[1] - parts[3] - parts[0] + parts[4]);
-    int result;
-    if (!FlushBuffer(segment, stream, left))
-    {
-      result = 2;
-    }
-    else
-    {
-      result = 0;
-    }
-    return result;
+    return FlushBuffer(segment, stream, left) ? 0 : 2;
   }
 
   internal static unsafe int ProcessStreamChunk(StreamBuffer.ReadStream* stream, StreamBuffer.BufferSegment* segment)
@@ -1062,16 +1017,7 @@ internal partial class Module1
       return 3;
     }
     *(int*)(fields + 24) = *(int*)(fields + 24) + (parts[1] - parts[3] - parts[0] + parts[4]);
-    int result;
-    if (!FlushBuffer(segment, stream, left))
-    {
-      result = 2;
-    }
-    else
-    {
-      result = 0;
-    }
-    return result;
+    return FlushBuffer(segment, stream, left) ? 0 : 2;
   }
 
   internal static unsafe int RejectBlock(StreamBuffer.ReadStream* stream, StreamBuffer.BufferSegment* segment)
@@ -1548,26 +1494,8 @@ internal partial class Module1
 
   internal static unsafe void SetFlags(NativeVector* writer, [MarshalAs(UnmanagedType.U1)] bool first, [MarshalAs(UnmanagedType.U1)] bool second)
   {
-    int firstValue;
-    if (!first)
-    {
-      firstValue = 0;
-    }
-    else
-    {
-      firstValue = 1;
-    }
-    *(int*)((byte*)writer + 56) = firstValue;
-    int secondValue;
-    if (!second)
-    {
-      secondValue = 0;
-    }
-    else
-    {
-      secondValue = 1;
-    }
-    *(int*)((byte*)writer + 60) = secondValue;
+    *(int*)((byte*)writer + 56) = first ? 1 : 0;
+    *(int*)((byte*)writer + 60) = second ? 1 : 0;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
