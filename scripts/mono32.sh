@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs a 32-bit Mono runtime (Debian's i386 packages, or armhf on aarch64) into .mono32/
-# beside the repo, as ../shared/design.md section 1 describes. Safe to run again.
+# beside the repo. Safe to run again.
 # Prints nothing on success; exits 3 with a plain message where a 32-bit Mono cannot run here.
 set -eu
 root=$(cd "$(dirname "$0")/.." && pwd)

@@ -418,7 +418,7 @@ internal partial class Module1
     SetRect(rect, Min(values[0], add[0]), Min(values[1], add[1]), Max(values[2], add[2]), Max(values[3], add[3]));
   }
 
-  // Streaming (build only)
+  // Streaming
 
   internal static unsafe uint AppendPending(StreamBuffer.BufferSegment* segment, StreamBuffer.ReadStream* stream)
   {
