@@ -9,7 +9,7 @@ public unsafe partial class MeshTable
     /// </summary>
     public bool Load(byte[] data)
     {
-        byte* file = (byte*)Module1.ReallocateMemory(1, (uint)Math.Max(data.Length, 16));
+        byte* file = (byte*)Module1.AllocateZeroed(1, (uint)Math.Max(data.Length, 16));
         Marshal.Copy(data, 0, (IntPtr)file, data.Length);
         if (!Module1.CheckFileHeader((FileHeader*)file, 1414415954u, 260, 2))
         {
@@ -42,7 +42,7 @@ public unsafe partial class MeshTable
             }
             block += *(int*)(block + 4);
         }
-        byte* fields = (byte*)Module1.ReallocateMemory(1, 28);
+        byte* fields = (byte*)Module1.AllocateZeroed(1, 28);
         ImageHeader* font = (ImageHeader*)fields;
         Module1.AttachData(font, file, info);
         fields[8] = ((byte*)info)[21];

@@ -23,7 +23,7 @@ internal partial class Module1
   [DllImport("msvcrt", EntryPoint="calloc", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern unsafe void* ReallocateMemory(uint count, uint size);
+  public static extern unsafe void* AllocateZeroed(uint count, uint size);
 
   [DllImport("msvcrt", EntryPoint="free", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -68,7 +68,7 @@ internal partial class Module1
   [DllImport("msvcrt", EntryPoint="abort", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
   [SuppressUnmanagedCodeSecurity]
-  public static extern void ResetState();
+  public static extern void Abort();
 
   [DllImport("msvcp", EntryPoint="AdvanceCursor", ExactSpelling=false, SetLastError=true, CallingConvention=CallingConvention.ThisCall)]
   [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -257,7 +257,7 @@ internal partial class Module1
     SlotEntry** end = *(SlotEntry***)((byte*)vector + 8);
     if (begin == null || index >= (uint)(end - begin))
     {
-      ResetState();
+      Abort();
     }
     return *(SlotEntry***)((byte*)vector + 4) + index;
   }
@@ -1657,7 +1657,7 @@ internal partial class Module1
     *(int*)iterator = 0;
     if (!(begin <= *(SlotEntry***)((byte*)vector + 8)))
     {
-      ResetState();
+      Abort();
     }
     *(SlotVector**)iterator = vector;
     *(SlotEntry***)((byte*)iterator + 4) = begin;
@@ -1670,7 +1670,7 @@ internal partial class Module1
     *(int*)iterator = 0;
     if (!(*(SlotEntry***)((byte*)vector + 4) <= end))
     {
-      ResetState();
+      Abort();
     }
     *(SlotVector**)iterator = vector;
     *(SlotEntry***)((byte*)iterator + 4) = end;
@@ -1690,7 +1690,7 @@ internal partial class Module1
     uint owner = (uint)(*(int*)first);
     if (owner == 0 || (int)owner != *(int*)second)
     {
-      ResetState();
+      Abort();
     }
     return *(int*)((byte*)first + 4) != *(int*)((byte*)second + 4);
   }
@@ -1775,7 +1775,7 @@ internal partial class Module1
     *(int*)iterator = 0;
     if (container == null || *(SlotEntry***)((byte*)container + 4) > position || !(position <= *(SlotEntry***)((byte*)container + 8)))
     {
-      ResetState();
+      Abort();
     }
     *(SlotContainer**)iterator = container;
     *(SlotEntry***)((byte*)iterator + 4) = position;
@@ -1795,7 +1795,7 @@ internal partial class Module1
     uint owner = (uint)(*(int*)first);
     if (owner == 0 || (int)owner != *(int*)second)
     {
-      ResetState();
+      Abort();
     }
     return *(int*)((byte*)first + 4) == *(int*)((byte*)second + 4);
   }
@@ -1825,7 +1825,7 @@ internal partial class Module1
     uint owner = (uint)(*(int*)first);
     if (owner == 0 || (int)owner != *(int*)second)
     {
-      ResetState();
+      Abort();
     }
     return *(int*)((byte*)first + 4) - *(int*)((byte*)second + 4) >> 2;
   }
@@ -1835,7 +1835,7 @@ internal partial class Module1
     *(int*)iterator = 0;
     if (container == null || *(SlotEntry***)((byte*)container + 4) > position || !(position <= *(SlotEntry***)((byte*)container + 8)))
     {
-      ResetState();
+      Abort();
     }
     *(SlotContainer**)iterator = container;
     *(SlotEntry***)((byte*)iterator + 4) = position;
@@ -1852,7 +1852,7 @@ internal partial class Module1
     uint owner = (uint)(*(int*)first);
     if (owner == 0 || (int)owner != *(int*)second)
     {
-      ResetState();
+      Abort();
     }
     return *(int*)((byte*)first + 4) - *(int*)((byte*)second + 4) >> 2;
   }
@@ -2812,7 +2812,7 @@ internal partial class Module1
     *(int*)iterator = 0;
     if (!(begin <= *(SlotEntry***)((byte*)vector + 8)))
     {
-      ResetState();
+      Abort();
     }
     *(SlotVector**)iterator = vector;
     *(SlotEntry***)((byte*)iterator + 4) = begin;
@@ -2825,7 +2825,7 @@ internal partial class Module1
     *(int*)iterator = 0;
     if (!(*(SlotEntry***)((byte*)vector + 4) <= end))
     {
-      ResetState();
+      Abort();
     }
     *(SlotVector**)iterator = vector;
     *(SlotEntry***)((byte*)iterator + 4) = end;
